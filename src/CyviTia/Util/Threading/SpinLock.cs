@@ -1,0 +1,57 @@
+using System.Threading;
+
+namespace CyviTia.Util.Threading
+{
+    /// <summary>
+    /// A spin lock implemented using "volatile", for use in microsoft XNA.
+    /// </summary>
+    public class SpinLock
+    {
+        System.TimeSpan waitInterval;
+
+        public long WaitTicks
+        {
+            get
+            {
+                return waitInterval.Ticks;
+            }
+            set
+            {
+                waitInterval = System.TimeSpan.FromTicks(value);
+            }
+        }
+
+        /// <summary>
+        /// Creates the spinlock with the specified number of ticks for wait interval.
+        /// </summary>
+        /// <param name="ticks"></param>
+        public SpinLock(long ticks)
+        {
+            this.WaitTicks = ticks;
+            locked = false;
+        }
+
+        /// <summary>
+        /// Wait while the resource is locked, then lock.
+        /// </summary>
+        public void Lock()
+        {
+            while (locked)
+            {
+                System.Threading.Thread.Sleep(waitInterval);
+            }
+
+            locked = true;
+        }
+
+        /// <summary>
+        /// Release the lock.
+        /// </summary>
+        public void Unlock()
+        {
+            locked = false;
+        }
+
+        volatile bool locked;
+    }
+}
