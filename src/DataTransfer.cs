@@ -235,8 +235,6 @@ namespace CyviTia.Phone.Net
             this.endpoint = new IPEndPoint(ip, port);
             this.sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-            sock.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
-
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
             sock.Bind(new IPEndPoint(IPAddress.Any, port));
 
@@ -336,7 +334,6 @@ namespace CyviTia.Phone.Net
 
         private void FinishTransfer()
         {
-            spinlock.Lock();
             if (this.sock != null)
             {
                 this.timerExpiration.Stop();
@@ -347,7 +344,6 @@ namespace CyviTia.Phone.Net
                 this.sock.Dispose();
                 this.sock = null;
             }
-            spinlock.Unlock();
 
             this.HasFinished = true;
 

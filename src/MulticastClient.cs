@@ -28,10 +28,9 @@ namespace CyviTia.Phone.Net
         #endregion
 
         /// <summary>
-        /// The first octet needs exactly three digits and the dots after it are unescaped, so any
-        /// separator character matches there; ValidateIP range-checks the octets afterwards.
+        /// The first octet needs exactly three digits; ValidateIP range-checks the octets afterwards.
         /// </summary>
-        private const string MuticastIPpattern = @"^\b(\d{3}).(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
+        private const string MuticastIPpattern = @"^\b(\d{3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
 
         #region Events declaration
         /// <summary>
@@ -196,7 +195,16 @@ namespace CyviTia.Phone.Net
                     this.LeaveGroup();
             }
 
-            InitializeClient(groupAddress, port, this.SendPresenceRequest);
+            try
+            {
+                InitializeClient(groupAddress, port, this.SendPresenceRequest);
+            }
+            catch (Exception ex)
+            {
+                if (InitializationFailed == null)
+                    throw;
+                InitializationFailed(ex);
+            }
         }
 
         /// <summary>
@@ -230,7 +238,6 @@ namespace CyviTia.Phone.Net
                 Client.Dispose();
 
             Client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            Client.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
             // ReuseAddress must be set before Bind so several clients on one machine can share the
             // group port.
             Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
@@ -292,6 +299,12 @@ namespace CyviTia.Phone.Net
             }
         }
         #endregion
+
+        internal void FireDownloadCreated(Download download, GroupMember member)
+        {
+            if (DownloadCreated != null)
+                DownloadCreated(download, member);
+        }
 
         #region Delegates Memory Pool
         private void ReturnPacket(IMulticastPacket packet)

@@ -18,6 +18,7 @@ namespace CyviTia.Phone.Net
         /// ContentSize, in machine byte order from BitConverter.
         /// </summary>
         public const ushort HeaderLength = 6;
+        public const ushort HeaderSize = HeaderLength;
 
         public RawPacket()
             : this(MAX_PACKET_SIZE)
