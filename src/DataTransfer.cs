@@ -278,6 +278,8 @@ namespace CyviTia.Phone.Net
         private void EndReceiveCallback(IAsyncResult result)
         {
             DataTransferPacket dtp = null;
+            // Read once: Dispose clears it while the receives it cancels are ending.
+            var pool = this.pool;
             int s = 0;
 
             try
@@ -289,8 +291,8 @@ namespace CyviTia.Phone.Net
             }
             catch
             {
-                if (dtp != null)
-                    this.pool.ReturnPacket(dtp);
+                if (dtp != null && pool != null)
+                    pool.ReturnPacket(dtp);
 
                 return;
             }
@@ -380,6 +382,7 @@ namespace CyviTia.Phone.Net
             this.sock = null;
             this.endpoint = null;
             this.lastReceive = null;
+            this.timerExpiration.Stop();
             this.timerExpiration = null;
             this.buffer = null;
             this.hash = null;

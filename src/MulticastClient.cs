@@ -289,7 +289,8 @@ namespace CyviTia.Phone.Net
                 Thread.Sleep(TimeSpan.FromMilliseconds(0.1f));
 
             ReturnPacket(packet);
-            Presence.Clear();
+            lock (SyncRoot)
+                Presence.Clear();
             MyID = 0;
             InClub = false;
             Client.Shutdown(SocketShutdown.Both);
@@ -381,11 +382,9 @@ namespace CyviTia.Phone.Net
         public void SendPresenceRequest()
         {
             IMulticastPacket packet = Borrow(PacketType.PresenceRequest);
-            // The same spinlock guards Presence in RemoveMember and ProcessPing; AddMember and
-            // RegisterClient lock SyncRoot instead.
-            spinlock.Lock();
-            Presence.Clear();
-            spinlock.Unlock();
+            // SyncRoot guards Presence here and wherever members are added or removed.
+            lock (SyncRoot)
+                Presence.Clear();
             // Sent RepeatTimes times because UDP may drop datagrams; duplicates are absorbed by
             // AddMember.
             for (int i = 0; i < RepeatTimes; i++)
@@ -470,8 +469,8 @@ namespace CyviTia.Phone.Net
             }
             catch (Exception ex)
             {
-                // A failed receive leaves its packet unreturned to the pool.
                 Console.WriteLine("{0} {1}\n{2}", ex.GetType().Name, ex.Message, ex.StackTrace);
+                ReturnPacket(packet);
                 return;
             }
 
@@ -580,9 +579,8 @@ namespace CyviTia.Phone.Net
         {
             // Removal relies on GroupMember equality with a member built from the packet.
             GroupMember gone = new GroupMember(packet);
-            spinlock.Lock();
-            this.Presence.Remove(gone);
-            spinlock.Unlock();
+            lock (SyncRoot)
+                this.Presence.Remove(gone);
             Log(string.Format("{0} ({1}) left the group={2}", gone.Name,
                 gone.ID, MembersCount), "system");
         }
@@ -724,9 +722,14 @@ namespace CyviTia.Phone.Net
                     Log(packet);
                     return true;
                 case PacketType.DataTransferInit:
-                    // Our own transfer announcements are echoed back and ignored.
+                    // Our own transfer announcements are echoed back and ignored, as are those from
+                    // unknown senders and bad ones.
                     if (MyID != packet.SenderID)
-                        FileManager.Instance.BeginDownload(packet, GetMember(packet.SenderID), this);
+                        try
+                        {
+                            FileManager.Instance.BeginDownload(packet, GetMember(packet.SenderID), this);
+                        }
+                        catch (ArgumentException) { }
                     return true;
                 default:
                     return false;
@@ -751,10 +754,14 @@ namespace CyviTia.Phone.Net
                     packet.TransferID = id;
 
                     DateTime timeSent = DateTime.Now;
-                    Send(packet);
 
+                    // Added before the send, under the lock ProcessPing takes, so an early reply
+                    // finds its entry.
                     RoundTrip rt = new RoundTrip() { sendDate = timeSent };
+                    spinlock.Lock();
                     pings.Add(id, rt);
+                    spinlock.Unlock();
+                    Send(packet);
                     sentPings++;
                     Thread.Sleep(10);
                 }
@@ -810,10 +817,11 @@ namespace CyviTia.Phone.Net
         #region File Transfer
         public void UploadFile(Stream stream, string filename)
         {
-            // A single Read may return fewer bytes than requested; the rest of the buffer stays
-            // zero.
+            // Read may return fewer bytes than requested, so it is called until the buffer is full
+            // or the stream ends.
             byte[] buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
+            for (int read = 0, got = 1; read < buffer.Length && got > 0; read += got)
+                got = stream.Read(buffer, read, buffer.Length - read);
             UploadFile(buffer, filename);
         }
 

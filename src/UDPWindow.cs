@@ -178,8 +178,6 @@ namespace CyviTia.Phone.Net
             this.packets.Clear();
 
             IncrementStart();
-
-            SpinLock.Unlock();
         }
 
         private void IncrementStart()

@@ -114,6 +114,7 @@ namespace CyviTia.Phone.Net
 
                     case PacketType.DTR_Abort:
                         this.acceptedReceivers.Remove(packet.SenderID);
+                        this.ack.Remove(packet.SenderID);
 
                         if (this.acceptedReceivers.Count == 0)
                         {
@@ -149,7 +150,12 @@ namespace CyviTia.Phone.Net
                                         return;
                                     }
                                     else
+                                    {
                                         FireProgressChanged(this.win.WindowStart, this.win.FullSize);
+
+                                        foreach (var p in this.win)
+                                            this.Send(p);
+                                    }
                                 }
                             }
                             else if (seq == 0 && this.win.WindowStart == 0)
@@ -236,6 +242,8 @@ namespace CyviTia.Phone.Net
 
         public override void Dispose()
         {
+            this.waitForConnect.Stop();
+
             base.Dispose();
 
             this.win.Clean();

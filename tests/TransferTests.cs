@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SpinLock = CyviTia.Util.Threading.SpinLock;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -39,6 +43,103 @@ namespace CyviTia.Phone.Net.Tests
                 Assert.True(success.Value);
                 Assert.Equal(data, download.Content);
             }
+        }
+
+        [Fact]
+        public void AnUploadDisposedBeforeItsReceiversConnectStaysQuiet()
+        {
+            using (Peer alice = new Peer("Alice"))
+            using (Peer bob = new Peer("Bob"))
+            {
+                alice.Join(Group, 50230);
+                bob.Join(Group, 50230);
+                Peer.WaitFor(() => alice.Client.Presence.Count == 2);
+                alice.Do(delegate
+                {
+                    Upload upload = new Upload(alice.Client, new byte[100], "dropped.bin", 8, 512, 30);
+                    upload.InitializeTransfer();
+                    upload.Dispose();
+                });
+
+                // Past the 3 s wait for receivers to connect, the game thread still runs.
+                Thread.Sleep(3500);
+                alice.Do(delegate { });
+            }
+        }
+
+        /// <summary>
+        /// An upload fed its receivers' packets directly, with no game loop to resend a window.
+        /// </summary>
+        private class FedUpload : Upload
+        {
+            public FedUpload(MulticastClient client, byte[] data)
+                : base(client, data, "fed.bin", 8, 512, 30)
+            {
+            }
+
+            public void Feed(PacketType type, byte sender, int sequence)
+            {
+                // Sized as received packets are, since the upload returns them to its pool.
+                ProcessPacket(new DataTransferPacket(fullPacketSize)
+                {
+                    Type = type, SenderID = sender, TransferID = transferID, Sequence = sequence,
+                });
+            }
+        }
+
+        [Fact]
+        public void AWindowMovesOnWhenTheReceiversLeftAckItAndIsSentAtOnce()
+        {
+            MulticastClient client = new MulticastClient(new Game());
+            client.JoinGroup(Group, 50220);
+            using (UdpClient receiver = new UdpClient())
+            {
+                receiver.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                receiver.Client.Bind(new IPEndPoint(IPAddress.Any, 50221));
+                receiver.JoinMulticastGroup(IPAddress.Parse("224.96.32.11"));
+                receiver.Client.ReceiveTimeout = 5000;
+                FedUpload upload = new FedUpload(client, new byte[5000]);
+                int progress = 0;
+                upload.ProgressChanged += (transfer, actual, of) => progress = actual;
+
+                // Receivers 5 and 6 accept; 5 acks the first window, then aborts; 6 acks it.
+                upload.Feed(PacketType.DTR_Ack, 5, 0);
+                upload.Feed(PacketType.DTR_Ack, 6, 0);
+                upload.Feed(PacketType.DTR_Ack, 5, 4016);
+                upload.Feed(PacketType.DTR_Abort, 5, 0);
+                upload.Feed(PacketType.DTR_Ack, 6, 4016);
+
+                Assert.Equal(4016, progress);
+                IPEndPoint from = null;
+                Assert.Equal(4016, BitConverter.ToInt32(receiver.Receive(ref from), 6));
+            }
+        }
+
+        [Fact]
+        public void SpinLockLetsOneThreadInAtATime()
+        {
+            SpinLock spinlock = new SpinLock(100);
+            int inside = 0, overlaps = 0;
+            ThreadStart work = delegate
+            {
+                for (int i = 0; i < 100000; i++)
+                {
+                    spinlock.Lock();
+                    if (Interlocked.Increment(ref inside) > 1)
+                        Interlocked.Increment(ref overlaps);
+                    Thread.SpinWait(20);
+                    Interlocked.Decrement(ref inside);
+                    spinlock.Unlock();
+                    Thread.SpinWait(20);
+                }
+            };
+            Thread[] threads = { new Thread(work), new Thread(work) };
+            foreach (Thread thread in threads)
+                thread.Start();
+            foreach (Thread thread in threads)
+                thread.Join();
+
+            Assert.Equal(0, overlaps);
         }
 
         [Fact]
@@ -143,6 +244,8 @@ namespace CyviTia.Phone.Net.Tests
 
             foreach (DataTransferInitPacket bad in new[] { wrongType, negativeLength, tinyPackets })
                 Assert.Throws<ArgumentException>(() => new Download(bad, client));
+            // The client skips an announcement from a sender it does not know.
+            Assert.True(client.ProcessLongPackets(announce()));
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Threading;
 namespace CyviTia.Util.Threading
 {
     /// <summary>
-    /// A spin lock implemented using "volatile", for use in microsoft XNA.
+    /// A spin lock implemented using "Interlocked", for use in microsoft XNA.
     /// </summary>
     public class SpinLock
     {
@@ -28,7 +28,7 @@ namespace CyviTia.Util.Threading
         public SpinLock(long ticks)
         {
             this.WaitTicks = ticks;
-            locked = false;
+            locked = 0;
         }
 
         /// <summary>
@@ -36,12 +36,10 @@ namespace CyviTia.Util.Threading
         /// </summary>
         public void Lock()
         {
-            while (locked)
+            while (Interlocked.CompareExchange(ref locked, 1, 0) != 0)
             {
                 System.Threading.Thread.Sleep(waitInterval);
             }
-
-            locked = true;
         }
 
         /// <summary>
@@ -49,9 +47,9 @@ namespace CyviTia.Util.Threading
         /// </summary>
         public void Unlock()
         {
-            locked = false;
+            Interlocked.Exchange(ref locked, 0);
         }
 
-        volatile bool locked;
+        int locked;
     }
 }
