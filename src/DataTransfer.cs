@@ -280,14 +280,14 @@ namespace CyviTia.Phone.Net
             DataTransferPacket dtp = null;
             // Read once: Dispose clears it while the receives it cancels are ending.
             var pool = this.pool;
-            int s = 0;
+            int length = 0;
 
             try
             {
                 dtp = (DataTransferPacket)result.AsyncState;
                 EndPoint ep = new IPEndPoint(this.endpoint.Address, endpoint.Port);
 
-                s = this.sock.EndReceiveFrom(result, ref ep);
+                length = this.sock.EndReceiveFrom(result, ref ep);
             }
             catch
             {
@@ -297,7 +297,7 @@ namespace CyviTia.Phone.Net
                 return;
             }
 
-            if (s == 0)
+            if (length == 0)
             {
                 this.pool.ReturnPacket(dtp);
                 return;
@@ -356,19 +356,19 @@ namespace CyviTia.Phone.Net
             {
                 this.timerExpiration.Stop();
 
-                var abrt = DataTransferPacket.GetAbort(this.Multicast.MyID, this.transferID);
+                var abort = DataTransferPacket.GetAbort(this.Multicast.MyID, this.transferID);
 
                 try
                 {
                     for (int i = 0; i < Multicast.RepeatTimes; i++)
-                        Send(abrt);
+                        Send(abort);
                 }
                 catch
                 {
                     
                 }
 
-                abrt.Dispose();
+                abort.Dispose();
 
                 FireOperationFinished(false);
             }

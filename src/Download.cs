@@ -59,7 +59,7 @@ namespace CyviTia.Phone.Net
         protected override void ProcessPacket(DataTransferPacket packet)
         {
             int seq;
-            bool retrn = true;
+            bool returnPacket = true;
 
             if (this.SenderID == packet.SenderID)
             {
@@ -75,7 +75,7 @@ namespace CyviTia.Phone.Net
                         ResetRetry();
                         if (this.win.AddPacket(packet))
                         {
-                            retrn = false;
+                            returnPacket = false;
                             if (this.win.IsFull)
                             {
                                 this.win.Clean(buffer);
@@ -128,7 +128,7 @@ namespace CyviTia.Phone.Net
                 this.timerExpiration.Start();
             }
 
-            if (retrn)
+            if (returnPacket)
                 this.pool.ReturnPacket(packet);
         }
 

@@ -30,7 +30,7 @@ namespace CyviTia.Phone.Net
         /// <summary>
         /// The first octet needs exactly three digits; ValidateIP range-checks the octets afterwards.
         /// </summary>
-        private const string MuticastIPpattern = @"^\b(\d{3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
+        private const string MulticastIPPattern = @"^\b(\d{3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
 
         #region Events declaration
         /// <summary>
@@ -62,7 +62,7 @@ namespace CyviTia.Phone.Net
         private SpinLock spinlock;
         #endregion
 
-        private IPEndPoint loacalEndpoint;
+        private IPEndPoint localEndpoint;
         private IPAddress multicastIP;
 
         #region Members
@@ -143,7 +143,7 @@ namespace CyviTia.Phone.Net
 
         public static bool ValidateIP(string IP)
         {
-            Regex regex = new Regex(MuticastIPpattern);
+            Regex regex = new Regex(MulticastIPPattern);
             Match match = regex.Match(IP);
 
             if (match.Success)
@@ -231,8 +231,8 @@ namespace CyviTia.Phone.Net
             multicastEndpoint = new IPEndPoint(multicastIP, port);
             // A local endpoint set with SetLocalEndpoint is kept; otherwise bind to any address on
             // the group port so multicast datagrams to that port arrive.
-            if (loacalEndpoint == null)
-                loacalEndpoint = new IPEndPoint(IPAddress.Any, port);
+            if (localEndpoint == null)
+                localEndpoint = new IPEndPoint(IPAddress.Any, port);
 
             if (Client != null)
                 Client.Dispose();
@@ -241,7 +241,7 @@ namespace CyviTia.Phone.Net
             // ReuseAddress must be set before Bind so several clients on one machine can share the
             // group port.
             Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-            Client.Bind(loacalEndpoint);
+            Client.Bind(localEndpoint);
 
             // TTL 1 keeps datagrams on the local subnet.
             Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
@@ -258,7 +258,7 @@ namespace CyviTia.Phone.Net
 
         public void SetLocalEndpoint(IPEndPoint iPEndPoint)
         {
-            loacalEndpoint = iPEndPoint;
+            localEndpoint = iPEndPoint;
         }
 
         public void LeaveGroup()
@@ -446,9 +446,9 @@ namespace CyviTia.Phone.Net
                 IMulticastPacket packet = pool.BorrowPacket();
 
                 // The ref endpoint is overwritten with the sender's address when the receive ends.
-                EndPoint bindedEP = new IPEndPoint(loacalEndpoint.Address, loacalEndpoint.Port);
+                EndPoint senderEndpoint = new IPEndPoint(localEndpoint.Address, localEndpoint.Port);
 
-                Client.BeginReceiveFrom(packet.Data, 0, packet.Data.Length, SocketFlags.None, ref bindedEP,
+                Client.BeginReceiveFrom(packet.Data, 0, packet.Data.Length, SocketFlags.None, ref senderEndpoint,
                     receiveFrom, packet);
             }
             else if (log)
@@ -458,14 +458,14 @@ namespace CyviTia.Phone.Net
         private void ReceiveFromCallback(IAsyncResult result)
         {
             IMulticastPacket packet = result.AsyncState as IMulticastPacket;
-            EndPoint tmpEndpoint = new IPEndPoint(loacalEndpoint.Address, loacalEndpoint.Port);
+            EndPoint senderEndpoint = new IPEndPoint(localEndpoint.Address, localEndpoint.Port);
 
             try
             {
                 // A replacement receive is posted before this one ends so the socket always has a
                 // pending read.
                 Receive(false);
-                Client.EndReceiveFrom(result, ref tmpEndpoint);
+                Client.EndReceiveFrom(result, ref senderEndpoint);
             }
             catch (Exception ex)
             {
@@ -474,7 +474,7 @@ namespace CyviTia.Phone.Net
                 return;
             }
 
-            packet.Sender = (IPEndPoint)tmpEndpoint;
+            packet.Sender = (IPEndPoint)senderEndpoint;
 
             for (int i = packetProcessors.Count - 1; i >= 0; i--)
                 if (packetProcessors[i](packet)) // if true, this packet shouldn't be processed anymore
@@ -664,7 +664,7 @@ namespace CyviTia.Phone.Net
             // count.
             if (packet.Type == PacketType.PingResponse && packet.SenderID == MyID)
             {
-                DateTime recceiveTime = DateTime.Now;
+                DateTime receiveTime = DateTime.Now;
                 spinlock.Lock();
                 try
                 {
@@ -675,7 +675,7 @@ namespace CyviTia.Phone.Net
                     if (rt.received == false)
                     {
                         lastPingPacket = DateTime.Now;
-                        rt.receiveDate = recceiveTime;
+                        rt.receiveDate = receiveTime;
                         rt.received = true;
                         receivedPings++;
                     }
@@ -790,7 +790,7 @@ namespace CyviTia.Phone.Net
                     long? min = pings.Values.Min(noLost);
                     double? avg = (pings.Values.Average(noLost));
                     
-                    string resulst = string.Format("sent={0}, rcv={1}, lost={2}{6}max={3}, min={4}, avg={5}{6}", sentPings,
+                    string result = string.Format("sent={0}, rcv={1}, lost={2}{6}max={3}, min={4}, avg={5}{6}", sentPings,
                         receivedPings, lostNum, max, min, avg, Environment.NewLine);
 
                     try
@@ -798,7 +798,7 @@ namespace CyviTia.Phone.Net
                         using (StreamWriter writer = new StreamWriter(new FileStream("pingtest.log", FileMode.Append, FileAccess.Write)))
                         {
                             writer.WriteLine("{0}", DateTime.Now);
-                            writer.WriteLine(resulst);
+                            writer.WriteLine(result);
                             writer.WriteLine();
                             foreach (var i in pings.Values)
                                 if (i.received)

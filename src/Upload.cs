@@ -188,7 +188,7 @@ namespace CyviTia.Phone.Net
                 return;
             }
 
-            this.transferID = TransferID++;
+            this.transferID = NextTransferID++;
 
             while (timerExpiration == null)
                 Thread.Sleep(2);
@@ -261,6 +261,6 @@ namespace CyviTia.Phone.Net
             this.acceptedReceivers = null;
         }
 
-        private static ushort TransferID = 1;
+        private static ushort NextTransferID = 1;
     }
 }
