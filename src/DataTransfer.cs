@@ -312,7 +312,7 @@ namespace CyviTia.Phone.Net
         {
             try
             {
-                this.sock.BeginSendTo(packet.Data, 0, RawPacket.HeaderSize + packet.ContentSize, SocketFlags.None, this.endpoint, EndSendCallback, packet);
+                this.sock.BeginSendTo(packet.Data, 0, RawPacket.HeaderLength + packet.ContentSize, SocketFlags.None, this.endpoint, EndSendCallback, packet);
             }
             catch (Exception)
             {

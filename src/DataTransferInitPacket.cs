@@ -29,11 +29,11 @@ namespace CyviTia.Phone.Net
         {
             get
             {
-                return GetInt32(6);
+                return GetInt32(HeaderLength);
             }
             set
             {
-                Array.Copy(BitConverter.GetBytes(value), 0, Data, 6, 4);
+                Array.Copy(BitConverter.GetBytes(value), 0, Data, HeaderLength, 4);
             }
         }
 
@@ -122,7 +122,7 @@ namespace CyviTia.Phone.Net
             get
             {
                 const ushort offset = 40;
-                return GetText(offset, (ushort)(this.ContentSize - offset + 6));
+                return GetText(offset, (ushort)(this.ContentSize - offset + HeaderLength));
             }
         }
     }

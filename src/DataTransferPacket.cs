@@ -6,7 +6,7 @@ namespace CyviTia.Phone.Net
     public class DataTransferPacket : RawPacket
     {
         public DataTransferPacket(byte sender, byte[] buffer, int sequence, ushort contentSize)
-            : base(PacketType.DataTransfer, sender, (ushort)(contentSize + RawPacket.HeaderSize + 4))
+            : base(PacketType.DataTransfer, sender, (ushort)(contentSize + RawPacket.HeaderLength + 4))
         {
             CopyContentFrom(buffer, sequence, contentSize);
         }
@@ -20,17 +20,17 @@ namespace CyviTia.Phone.Net
         {
             get
             {
-                return GetInt32(6);
+                return GetInt32(HeaderLength);
             }
             set
             {
-                Array.Copy(BitConverter.GetBytes(value), 0, Data, 6, 4);
+                Array.Copy(BitConverter.GetBytes(value), 0, Data, HeaderLength, 4);
             }
         }
 
         public void CopyContentTo(byte[] buffer)
         {
-            Array.Copy(Data, RawPacket.HeaderSize + 4, buffer, this.Sequence, this.ContentSize - 4);
+            Array.Copy(Data, RawPacket.HeaderLength + 4, buffer, this.Sequence, this.ContentSize - 4);
         }
 
         public void CopyContentFrom(byte[] buffer, int sequence, ushort contentSize)
@@ -38,7 +38,7 @@ namespace CyviTia.Phone.Net
             this.ContentSize = (ushort)(contentSize + 4);
             this.Sequence = sequence;
 
-            Array.Copy(buffer, sequence, Data, RawPacket.HeaderSize + 4, contentSize);
+            Array.Copy(buffer, sequence, Data, RawPacket.HeaderLength + 4, contentSize);
         }
 
         public static DataTransferPacket GetRequest(byte sender, ushort transfer, int sequence)
@@ -53,7 +53,7 @@ namespace CyviTia.Phone.Net
 
         private static DataTransferPacket GetDTP(PacketType pt, byte sender, ushort transfer, int sequence)
         {
-            var p = new DataTransferPacket(RawPacket.HeaderSize + 4);
+            var p = new DataTransferPacket(RawPacket.HeaderLength + 4);
             p.Data[0] = (byte)pt;
             p.ContentSize = 4;
             p.SenderID = sender;
@@ -65,7 +65,7 @@ namespace CyviTia.Phone.Net
 
         public static RawPacket GetAbort(byte sender, ushort transfer)
         {
-            return new RawPacket(PacketType.DTR_Abort, sender, 6)
+            return new RawPacket(PacketType.DTR_Abort, sender, HeaderLength)
             {
                 TransferID = transfer,
             };

@@ -32,7 +32,7 @@ namespace CyviTia.Phone.Net
             if (dtip.FileLength < 0)
                 throw new ArgumentException("Invalid file length: " + dtip.FileLength, "dtip");
 
-            if (dtip.PacketFullSize <= RawPacket.HeaderSize + 4)
+            if (dtip.PacketFullSize <= RawPacket.HeaderLength + 4)
                 throw new ArgumentException("Invalid packet size: " + dtip.PacketFullSize, "dtip");
 
             InitSocket(dtip.AddressDelta, dtip.Port);
@@ -52,7 +52,7 @@ namespace CyviTia.Phone.Net
             // In windows the pool will not get out of scall, for they are returned pretty much ASAP.
             // Then, after the content has been copied to the buffer, the packet is returned to the pool.
             this.pool = new PacketPool<DataTransferPacket>((ushort)((this.Multicast.Presence.Count * 2 + 2) * packetInWindow * retry), fullPacketSize, CreatePacket);
-            this.win = new UDPWindow(this.pool, buffer.Length, (ushort)(fullPacketSize - RawPacket.HeaderSize - 4), packetInWindow);
+            this.win = new UDPWindow(this.pool, buffer.Length, (ushort)(fullPacketSize - RawPacket.HeaderLength - 4), packetInWindow);
         }
 
 

@@ -49,7 +49,7 @@ namespace CyviTia.Phone.Net
                     break;
                 case PacketType.RegisterMember:
                 case PacketType.LeaveGroup:
-                    Name = packet.GetText(6, packet.ContentSize);
+                    Name = packet.GetText(RawPacket.HeaderLength, packet.ContentSize);
                     break;
                 default:
                     throw new NotSupportedException(packet.Type + " is not valid for group member info.");

@@ -18,12 +18,12 @@ namespace CyviTia.Phone.Net
 
             int size = Encoding.UTF8.GetByteCount(txt);
 
-            if (size + RawPacket.HeaderSize > 512)
+            if (size + RawPacket.HeaderLength > RawPacket.MAX_PACKET_SIZE)
                 throw new ArgumentException("Info response is too long");
 
-            this.Data = new byte[size + RawPacket.HeaderSize];
+            this.Data = new byte[size + RawPacket.HeaderLength];
 
-            Encoding.UTF8.GetBytes(txt, 0, txt.Length, Data, RawPacket.HeaderSize);
+            Encoding.UTF8.GetBytes(txt, 0, txt.Length, Data, RawPacket.HeaderLength);
 
             ContentSize = (ushort)size;
 
@@ -46,7 +46,7 @@ namespace CyviTia.Phone.Net
         {
             get
             {
-                string txt = GetText(RawPacket.HeaderSize, this.ContentSize);
+                string txt = GetText(RawPacket.HeaderLength, this.ContentSize);
 
                 return txt.Substring(0, txt.IndexOf(Separator));
             }
@@ -59,7 +59,7 @@ namespace CyviTia.Phone.Net
         {
             get
             {
-                string txt = GetText(RawPacket.HeaderSize, this.ContentSize);
+                string txt = GetText(RawPacket.HeaderLength, this.ContentSize);
 
                 return txt.Substring(txt.IndexOf(Separator) + 1);
             }

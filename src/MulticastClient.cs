@@ -102,7 +102,7 @@ namespace CyviTia.Phone.Net
             spinlock = new SpinLock(100);
             // Pooled raw packets are created at MAX_PACKET_SIZE bytes, the largest packet this
             // client sends or receives.
-            pool = new PacketPool<IMulticastPacket>(1024, 512, (size) => { return new RawPacket(size); });
+            pool = new PacketPool<IMulticastPacket>(1024, RawPacket.MAX_PACKET_SIZE, (size) => { return new RawPacket(size); });
             Presence = new ObservableCollection<GroupMember>();
             Messages = new ObservableCollection<Message>();
 
@@ -827,7 +827,7 @@ namespace CyviTia.Phone.Net
 
         public void UploadFile(byte[] buffer, string filename)
         {
-            fileUpload = new Upload(this, buffer, Path.GetFileName(filename), 8, 512, 30);
+            fileUpload = new Upload(this, buffer, Path.GetFileName(filename), 8, RawPacket.MAX_PACKET_SIZE, 30);
             fileUpload.InitializeTransfer();
         }
         #endregion

@@ -18,7 +18,6 @@ namespace CyviTia.Phone.Net
         /// ContentSize, in machine byte order from BitConverter.
         /// </summary>
         public const ushort HeaderLength = 6;
-        public const ushort HeaderSize = HeaderLength;
 
         public RawPacket()
             : this(MAX_PACKET_SIZE)
@@ -87,8 +86,8 @@ namespace CyviTia.Phone.Net
             {
                 // Checked against this buffer's capacity, though the message quotes the default
                 // 506 maximum.
-                if (value > (Data.Length - 6))
-                    throw new ArgumentOutOfRangeException("DataSize", "Maximum: " + (MAX_PACKET_SIZE - 6));
+                if (value > (Data.Length - HeaderLength))
+                    throw new ArgumentOutOfRangeException("DataSize", "Maximum: " + (MAX_PACKET_SIZE - HeaderLength));
 
                 byte[] rawDataSize = BitConverter.GetBytes(value);
                 Data[4] = rawDataSize[0];
@@ -101,7 +100,7 @@ namespace CyviTia.Phone.Net
         /// <summary>
         /// Content as space-separated hex, not decoded text.
         /// </summary>
-        public string TextData { get { return GetHexBytes(Data, 6, ContentSize, " "); } }
+        public string TextData { get { return GetHexBytes(Data, HeaderLength, ContentSize, " "); } }
 
         public void SetInt32(int value, int offset)
         {

@@ -133,7 +133,7 @@ namespace CyviTia.Phone.Net
             return contentLength >= 0
                 && dtp.Sequence >= 0
                 && contentLength <= this.FullSize - dtp.Sequence
-                && RawPacket.HeaderSize + dtp.ContentSize <= dtp.Data.Length;
+                && RawPacket.HeaderLength + dtp.ContentSize <= dtp.Data.Length;
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace CyviTia.Phone.Net
 
             this.pool = new PacketPool<DataTransferPacket>((ushort)(Multicast.Presence.Count * 3 * packetsInWindow * 4), fullPacketSize, CreatePacket);
 
-            this.win = new UDPWindow(pool, this.buffer.Length, (ushort)(fullPacketSize - RawPacket.HeaderSize - 4), packetsInWindow);
+            this.win = new UDPWindow(pool, this.buffer.Length, (ushort)(fullPacketSize - RawPacket.HeaderLength - 4), packetsInWindow);
         }
 
         protected override void ReceiveExpired(object sender, EventArgs e)
