@@ -340,7 +340,7 @@ namespace CyviTia.Phone.Net
             {
                 this.timerExpiration.Stop();
 
-                this.timerExpiration.Tick -= new EventHandler(ReceiveExpired);
+                this.timerExpiration.Tick -= ReceiveExpired;
 
                 this.lastReceive = null;
                 this.sock.Dispose();

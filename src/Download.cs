@@ -37,7 +37,7 @@ namespace CyviTia.Phone.Net
 
             InitSocket(dtip.AddressDelta, dtip.Port);
 
-            this.timerExpiration.Tick += new EventHandler(ReceiveExpired);
+            this.timerExpiration.Tick += ReceiveExpired;
 
             this.SenderID = dtip.SenderID;
             hash = dtip.Hash;
@@ -58,7 +58,6 @@ namespace CyviTia.Phone.Net
 
         protected override void ProcessPacket(DataTransferPacket packet)
         {
-            int seq;
             bool returnPacket = true;
 
             if (this.SenderID == packet.SenderID)
@@ -69,8 +68,6 @@ namespace CyviTia.Phone.Net
                 switch (packet.Type)
                 {
                     case PacketType.DataTransfer:
-                        seq = packet.Sequence;
-
                         this.win.SpinLock.Lock();
                         ResetRetry();
                         if (this.win.AddPacket(packet))

@@ -75,7 +75,7 @@ namespace CyviTia.Phone.Net
         public bool InClub { get; private set; }
         public ObservableCollection<Message> Messages { get; private set; }
         public ObservableCollection<GroupMember> Presence { get; private set; }
-        public Byte MembersCount { get { return (byte)(Presence.Count); } }
+        public Byte MembersCount { get { return (byte)Presence.Count; } }
         public Byte MyID { get; private set; }
         public string ClientName { get; set; }
         public object SyncRoot { get; private set; }
@@ -535,8 +535,7 @@ namespace CyviTia.Phone.Net
 
         public void Log(string message, string sender)
         {
-            Message msg = new Message(message, sender);
-            Log(msg);
+            Log(new Message(message, sender));
         }
 
         private void Log(Message m)
@@ -788,7 +787,7 @@ namespace CyviTia.Phone.Net
 
                     long? max = pings.Values.Max(noLost);
                     long? min = pings.Values.Min(noLost);
-                    double? avg = (pings.Values.Average(noLost));
+                    double? avg = pings.Values.Average(noLost);
                     
                     string result = string.Format("sent={0}, rcv={1}, lost={2}{6}max={3}, min={4}, avg={5}{6}", sentPings,
                         receivedPings, lostNum, max, min, avg, Environment.NewLine);

@@ -29,9 +29,8 @@ namespace CyviTia.Phone.Net
 
         public int CompareTo(RoundTrip other)
         {
-            TimeSpan time = this.Time;
             // Truncated to whole milliseconds, so two trips under 1 ms apart compare equal.
-            return (int)(time.TotalMilliseconds - other.Time.TotalMilliseconds);
+            return (int)(this.Time.TotalMilliseconds - other.Time.TotalMilliseconds);
         }
 
         public static decimal Selector(RoundTrip rt)

@@ -65,7 +65,7 @@ namespace CyviTia.Phone.Net
             if (this.WindowLength > this.FullSize)
             {
                 this.WindowLength = this.FullSize;
-                this.PacketsInWindow = (ushort)Math.Ceiling((float)this.FullSize / (float)this.PacketContentSize);
+                this.PacketsInWindow = (ushort)Math.Ceiling((float)this.FullSize / this.PacketContentSize);
             }
 
             this.WindowEnd = WindowLength;
@@ -188,7 +188,7 @@ namespace CyviTia.Phone.Net
             if (this.WindowStart + this.WindowLength > FullSize)
             {
                 this.WindowLength = this.FullSize - this.WindowStart;
-                this.PacketsInWindow = (ushort)Math.Ceiling((float)this.WindowLength / (float)this.PacketContentSize);
+                this.PacketsInWindow = (ushort)Math.Ceiling((float)this.WindowLength / this.PacketContentSize);
             }
         }
 

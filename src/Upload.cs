@@ -70,7 +70,7 @@ namespace CyviTia.Phone.Net
         {
             this.waitForConnect.Stop();
 
-            this.timerExpiration.Tick += new EventHandler(ReceiveExpired);
+            this.timerExpiration.Tick += ReceiveExpired;
 
             SendWindow();
 
@@ -196,14 +196,14 @@ namespace CyviTia.Phone.Net
             var send = new DataTransferInitPacket(this.Multicast.MyID, this.transferID, this.FileName);
             
             send.Hash = this.hash;
-            send.FileLength = (int)this.buffer.Length;
+            send.FileLength = this.buffer.Length;
             send.PacketInWindow = win.PacketsInWindow;
             send.PacketFullSize = this.fullPacketSize;
             send.RetryTimeout = (ushort)timerExpiration.Interval.TotalMilliseconds;
             send.AddressDelta = new byte[] { 32, 0 };
             send.Port = (ushort)(this.Multicast.multicastEndpoint.Port + 1);
 
-            this.timerExpiration.Tick -= new EventHandler(ReceiveExpired);
+            this.timerExpiration.Tick -= ReceiveExpired;
 
             this.Multicast.Send(send);
 

@@ -38,7 +38,7 @@ namespace CyviTia.Util.Threading
         {
             while (Interlocked.CompareExchange(ref locked, 1, 0) != 0)
             {
-                System.Threading.Thread.Sleep(waitInterval);
+                Thread.Sleep(waitInterval);
             }
         }
 
